@@ -1,0 +1,48 @@
+namespace PelvaVex.Settings;
+
+/// <summary>
+/// ビルド時に埋め込まれた設定情報を保持するクラス
+/// </summary>
+public static class BuildConfig
+{
+    /// <summary>
+    /// Google OAuth Client ID - 実際の値はビルド時に埋め込まれる
+    /// </summary>
+    public static string? GoogleOAuthClientId
+    {
+        get
+        {
+            var id =  "";
+            return id;
+        }
+    }
+
+    /// <summary>
+    /// Like the client ID, callers must handle a null or empty value.
+    /// </summary>
+    public static string? GoogleOAuthClientSecret
+    {
+        get
+        {
+            var id =  "";
+            return id;
+        }
+    }
+
+    /// <summary>
+    /// マニフェストURL
+    /// </summary>
+    public static string? ManifestUrl
+    {
+        get
+        {
+            // Yields the URL literal, or null only when that literal is empty.
+            return !string.IsNullOrEmpty("https://api.launcher.example/manifests") ? "https://api.launcher.example/manifests" : null;
+        }
+    }
+
+    /// <summary>
+    /// ランチャーバージョン
+    /// </summary>
+    public static string LauncherVersion => "1.0.2";
+}
