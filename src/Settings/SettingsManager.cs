@@ -63,7 +63,9 @@ public class SettingsManager
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Games",
                 "DRANORENZONE"
-            )
+            ),
+            BandwidthLimitKBps: 0,
+            AutoUpdateCheck: true
         );
     }
 }

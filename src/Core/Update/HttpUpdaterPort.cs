@@ -6,6 +6,8 @@ using System.IO.Compression;
 
 namespace PelvaVex.Core.Update;
 
+using Manifest = PelvaVex.Core.Ports.Manifest;
+
 public class HttpUpdaterPort : IUpdaterPort
 {
     private readonly IntegrityChecker _integrityChecker;
@@ -107,7 +109,7 @@ public class HttpUpdaterPort : IUpdaterPort
             IsInstalled: isInstalled,
             InstalledVersion: installedVersion,
             InstallPath: installPath,
-            SizeBytes: sizeBytes
+            InstalledSizeBytes: sizeBytes
         ));
     }
 
@@ -230,11 +232,11 @@ public class HttpUpdaterPort : IUpdaterPort
 
             progress?.Report(new ProgressInfo(
                 Percentage: overallPercent,
-                DownloadedBytes: p.BytesDownloaded,
+                BytesDownloaded: p.BytesDownloaded,
                 TotalBytes: p.TotalBytes,
                 SpeedBytesPerSecond: p.SpeedBytesPerSecond,
                 EstimatedTimeRemaining: estimatedTime,
-                Message: $"ダウンロード中... ({FormatBytes(p.BytesDownloaded)} / {FormatBytes(p.TotalBytes)})"
+                CurrentOperation: $"ダウンロード中... ({FormatBytes(p.BytesDownloaded)} / {FormatBytes(p.TotalBytes)})"
             ));
         });
 
@@ -254,11 +256,11 @@ public class HttpUpdaterPort : IUpdaterPort
             var overallPercent = 55 + (int)(p * 0.2);
             progress?.Report(new ProgressInfo(
                 Percentage: overallPercent,
-                DownloadedBytes: 0,
+                BytesDownloaded: 0,
                 TotalBytes: 0,
                 SpeedBytesPerSecond: 0,
                 EstimatedTimeRemaining: null,
-                Message: $"ファイルを展開しています... {p}%"
+                CurrentOperation: $"ファイルを展開しています... {p}%"
             ));
         });
 

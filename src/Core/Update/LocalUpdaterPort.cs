@@ -2,8 +2,11 @@ using PelvaVex.Core.Integrity;
 using PelvaVex.Core.Ports;
 using PelvaVex.Settings;
 using System.Text.Json;
+using System.IO.Compression;
 
 namespace PelvaVex.Core.Update;
+
+using Manifest = PelvaVex.Core.Ports.Manifest;
 
 /// <summary>
 /// Local file-based implementation of IUpdaterPort
