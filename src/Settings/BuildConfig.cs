@@ -36,6 +36,13 @@ public static class BuildConfig
     {
         get
         {
+            // LAUNCHER_MANIFEST_URL, when set and non-empty, replaces the embedded URL.
+            var overrideUrl = Environment.GetEnvironmentVariable("LAUNCHER_MANIFEST_URL");
+            if (!string.IsNullOrEmpty(overrideUrl))
+            {
+                return overrideUrl;
+            }
+
             // Yields the URL literal, or null only when that literal is empty.
             return !string.IsNullOrEmpty("https://api.launcher.example/manifests") ? "https://api.launcher.example/manifests" : null;
         }

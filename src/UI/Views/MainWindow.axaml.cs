@@ -143,7 +143,9 @@ public partial class MainWindow : Window
             // リモート/開発環境: HttpUpdaterPortを使用
             var integrityChecker = new IntegrityChecker();
             var updateService = new UpdateService(integrityChecker);
-            var downloadService = new DownloadService(_httpClient);
+            // Task.Run keeps the load's continuations off the UI thread while the constructor waits.
+            var bandwidthLimitKBps = Task.Run(() => _settingsManager.LoadSettingsAsync()).Result.BandwidthLimitKBps;
+            var downloadService = new DownloadService(_httpClient, bandwidthLimitKBps);
             
             // 開発環境かどうかを判定
             var isDevelopment = env.Environment == PelvaVex.Settings.LauncherEnvironment.Development;
