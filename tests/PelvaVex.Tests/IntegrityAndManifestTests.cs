@@ -1,13 +1,12 @@
 using PelvaVex.Core.Integrity;
 using PelvaVex.Core.Manifest;
 using Xunit;
+using static PelvaVex.Tests.TestSupport;
 
 namespace PelvaVex.Tests;
 
 public class IntegrityAndManifestTests
 {
-    private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pvtest_" + Guid.NewGuid().ToString("N"))).FullName;
-
     [Fact]
     public async Task Sha256MatchesKnownDigestIgnoringCaseAndRejectsOthers()
     {
@@ -56,5 +55,21 @@ public class IntegrityAndManifestTests
         Assert.Equal("1.2.3", manifest.Client.Version);
         Assert.Equal("g.zip", manifest.Client.Path);
         Assert.Null(manifest.Banners);
+    }
+
+    [Fact]
+    public async Task HttpManifestIsReadFromCamelCaseJsonAndA404Fails()
+    {
+        using var server = new TestServer();
+        using var client = new HttpClient();
+        server.Files["/m/manifest.json"] = """
+            {"version":"7","minVersion":"1.0.0","client":{"version":"1.2.3","minVersion":"1.0.0","path":"g.zip","checksum":"ab","url":"http://h/g.zip"},
+             "banners":[{"imageUrl":"http://h/1.png","title":"T","description":"D","url":"https://example.com/n"}]}
+            """u8.ToArray();
+        var manifest = await new ManifestService(new HttpManifestProvider(client, server.Url + "/m")).FetchManifestAsync();
+        Assert.Equal(("7", "ab"), (manifest.Version, manifest.Client.Checksum));
+        Assert.Equal("http://h/1.png", Assert.Single(manifest.Banners!).ImageUrl);
+
+        await Assert.ThrowsAsync<HttpRequestException>(new ManifestService(new HttpManifestProvider(client, server.Url + "/none")).FetchManifestAsync);
     }
 }
