@@ -31,7 +31,12 @@ public class GameLauncher : IDisposable
         // process.
         var processName = Path.GetFileNameWithoutExtension(_gameExecutableName);
         var processes = Process.GetProcessesByName(processName);
-        return processes.Length > 0;
+        var isRunning = processes.Length > 0;
+        foreach (var process in processes)
+        {
+            process.Dispose();
+        }
+        return isRunning;
     }
 
     /// <summary>

@@ -41,6 +41,25 @@ public class DownloadServiceTests
     }
 
     [Fact]
+    public async Task InterruptedDownloadStartsOverWhenTheServerFileChanged()
+    {
+        using var server = new TestServer { ETag = "\"v1\"" };
+        server.Files["/f.bin"] = Body;
+        var path = Path.Combine(TempDir(), "f.bin");
+        using var client = new HttpClient();
+        // At 8 KB/s the 50 KB take about five seconds, so the cancel after one interrupts them.
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new DownloadService(client, 8).DownloadFileAsync(server.Url + "/f.bin", path, null, cancel.Token));
+        Assert.InRange(new FileInfo(path).Length, 1, Body.Length - 1);
+
+        var newer = Body.Concat(Body).Reverse().ToArray();
+        (server.Files["/f.bin"], server.ETag) = (newer, "\"v2\"");
+        await new DownloadService(client).DownloadFileAsync(server.Url + "/f.bin", path);
+        Assert.Equal(newer, await File.ReadAllBytesAsync(path));
+    }
+
+    [Fact]
     public async Task FullAnswerToRangeRequestRestartsWithoutDuplicatedBytes()
     {
         var (server, path) = await Download(s => s.HonourRange = false, Body[..20_000]);
@@ -64,5 +83,11 @@ public class DownloadServiceTests
         var (_, path) = await Download(_ => { }, bandwidthKBps: 16);
         Assert.True(stopwatch.Elapsed >= TimeSpan.FromSeconds(1.5), stopwatch.Elapsed.ToString());
         Assert.Equal(Body, await File.ReadAllBytesAsync(path));
+
+        // A cap below the 8 KB read buffer still lets each read through, at the capped rate.
+        stopwatch.Restart();
+        var (_, smallCapPath) = await Download(s => s.Files["/f.bin"] = Body[..6000], bandwidthKBps: 2).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(stopwatch.Elapsed >= TimeSpan.FromSeconds(1.5), stopwatch.Elapsed.ToString());
+        Assert.Equal(Body[..6000], await File.ReadAllBytesAsync(smallCapPath));
     }
 }

@@ -159,4 +159,21 @@ public class UpdaterTests : IDisposable
         Assert.Equal("old", File.ReadAllText(Path.Combine(destination, "a.txt")));
         Assert.Equal(new[] { destination, source }, Directory.GetDirectories(root).Order());
     }
+
+    [Fact]
+    public async Task FailingBackupLeavesTheInstallationAsItWas()
+    {
+        var root = TempDir();
+        var source = Directory.CreateDirectory(Path.Combine(root, "new")).FullName;
+        var destination = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
+        File.WriteAllText(Path.Combine(source, "a.txt"), "new");
+        var save = Path.Combine(Directory.CreateDirectory(Path.Combine(destination, "Data")).FullName, "save.txt");
+        File.WriteAllText(save, "old");
+        // Top-level files are copied before folders, so the backup fails before it reaches Data.
+        File.CreateSymbolicLink(Path.Combine(destination, "broken"), Path.Combine(root, "missing"));
+
+        await Assert.ThrowsAnyAsync<IOException>(() => new UpdateService(new IntegrityChecker()).ReplaceWithBackupAsync(source, destination));
+        Assert.Equal("old", File.ReadAllText(save));
+        Assert.Equal(new[] { destination, source }, Directory.GetDirectories(root).Order());
+    }
 }

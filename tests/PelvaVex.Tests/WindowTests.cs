@@ -45,6 +45,14 @@ public class WindowTests
         Assert.Equal(MessageDialog.DialogResult.Cancel, await AnswerConfirm(d => d.FindControl<Button>("CancelButton")!));
         Assert.Equal(MessageDialog.DialogResult.Cancel, await AnswerConfirm(d =>
             d.GetLogicalDescendants().OfType<Button>().Single(b => b.Content is TextBlock { Text: "✕" })));
+
+        // With no owner the dialog still opens and resolves.
+        MessageDialog? opened = null;
+        using var _ = Window.WindowOpenedEvent.AddClassHandler(typeof(MessageDialog), (s, _) => opened = (MessageDialog)s!);
+        var info = MessageDialog.ShowInfo(null, "お知らせ");
+        await WaitFor(() => opened != null || info.IsCompleted);
+        Click(opened!.FindControl<Button>("OkButton")!);
+        Assert.Equal(MessageDialog.DialogResult.OK, await info);
     }
 
     [AvaloniaFact]

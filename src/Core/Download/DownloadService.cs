@@ -65,7 +65,8 @@ public class DownloadService
         CancellationToken cancellationToken)
     {
         long existingBytes = GetDownloadedBytes(destinationPath);
-        // Read from "<destination>.etag", which is written only after a download finishes in full.
+        // Read from "<destination>.etag", which is written when a download starts, so a partial
+        // file keeps the tag of the content it came from.
         string? existingETag = GetStoredETag(destinationPath);
 
         // HEAD リクエストで総サイズ確認
@@ -87,13 +88,13 @@ public class DownloadService
             startByte = 0;
         }
 
-        await DownloadRangeAsync(url, destinationPath, startByte, totalBytes, progress, cancellationToken);
-
         // ETag を保存
         if (!string.IsNullOrEmpty(serverETag))
         {
             StoreETag(destinationPath, serverETag);
         }
+
+        await DownloadRangeAsync(url, destinationPath, startByte, totalBytes, progress, cancellationToken);
     }
 
     private async Task<(long totalBytes, string? eTag, bool acceptsRange)> GetServerInfoAsync(
@@ -101,7 +102,7 @@ public class DownloadService
         CancellationToken cancellationToken)
     {
         var request = new HttpRequestMessage(HttpMethod.Head, url);
-        var response = await _httpClient.SendAsync(request, cancellationToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
 
         response.EnsureSuccessStatusCode();
 
@@ -130,7 +131,7 @@ public class DownloadService
         }
 
         // ResponseHeadersRead streams the body instead of buffering the whole file in memory.
-        var response = await _httpClient.SendAsync(
+        using var response = await _httpClient.SendAsync(
             request,
             HttpCompletionOption.ResponseHeadersRead,
             cancellationToken);
@@ -161,7 +162,7 @@ public class DownloadService
 
             byte[] buffer = new byte[BufferSize];
             // Counts from startByte so progress includes bytes already on disk; 30 MB of 120 MB
-            // gives 25 percent.
+            // gives 25 percent. The speed counts only the bytes received in this session.
             long totalDownloaded = startByte;
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var lastReportTime = stopwatch.Elapsed;
@@ -182,7 +183,7 @@ public class DownloadService
                 // Reports at most once every 500 ms.
                 if (progress != null && (currentTime - lastReportTime).TotalMilliseconds >= 500)
                 {
-                    double speedBytesPerSec = totalDownloaded / currentTime.TotalSeconds;
+                    double speedBytesPerSec = (totalDownloaded - startByte) / currentTime.TotalSeconds;
                     int percentComplete = totalBytes > 0 ? (int)(totalDownloaded * 100 / totalBytes) : 0;
 
                     progress.Report(new DownloadProgress(
@@ -198,7 +199,7 @@ public class DownloadService
             // 最終進捗報告
             if (progress != null && totalBytes > 0)
             {
-                double speedBytesPerSec = totalDownloaded / stopwatch.Elapsed.TotalSeconds;
+                double speedBytesPerSec = (totalDownloaded - startByte) / stopwatch.Elapsed.TotalSeconds;
                 progress.Report(new DownloadProgress(totalDownloaded, totalBytes, speedBytesPerSec, 100));
             }
         }

@@ -33,7 +33,9 @@ public class TokenBucket
                 long elapsedTicks = (long)(_stopwatch.Elapsed.TotalSeconds * _bytesPerSecond);
                 if (elapsedTicks > 0)
                 {
-                    _availableTokens = Math.Min(_availableTokens + elapsedTicks, _bytesPerSecond);
+                    // The bucket holds one second of tokens, or one whole request if that is larger,
+                    // so a read bigger than the per-second rate can still be let through.
+                    _availableTokens = Math.Min(_availableTokens + elapsedTicks, Math.Max(_bytesPerSecond, bytes));
                     _stopwatch.Restart();
                 }
 

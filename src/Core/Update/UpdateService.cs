@@ -102,6 +102,7 @@ public class UpdateService
 
         // The backup is a sibling of the destination named with a local timestamp to the second,
         // so it needs write access to the destination's parent folder.
+        var backupComplete = false;
         try
         {
             // Step 1: Create backup of existing destination directory
@@ -110,6 +111,7 @@ public class UpdateService
                 // The backup must exist before the destination is deleted; it is the only copy the
                 // rollback can restore from.
                 await Task.Run(() => CopyDirectory(destinationPath, backupPath, true), cancellationToken);
+                backupComplete = true;
             }
 
             // Step 2: Delete existing destination directory
@@ -132,10 +134,15 @@ public class UpdateService
         }
         catch (Exception)
         {
-            // Step 5: Rollback on failure
-            if (Directory.Exists(backupPath))
+            // Step 5: Rollback on failure, only from a complete backup. A backup that failed partway
+            // is removed, and the destination, not yet touched, stays as it was.
+            if (backupComplete && Directory.Exists(backupPath))
             {
                 Rollback(backupPath, destinationPath);
+            }
+            else if (Directory.Exists(backupPath))
+            {
+                Directory.Delete(backupPath, true);
             }
             // If Rollback itself throws, its InvalidOperationException replaces the original
             // exception.

@@ -209,9 +209,10 @@ public partial class MainWindow : Window
                     Process.Start(program);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // エラーハンドリング
+                // エラーハンドリング：ユーザーに通知
+                _ = ShowErrorAsync($"アプリケーションの起動に失敗しました。\n\n{ex.Message}", "起動エラー");
             }
         }
     }
@@ -614,11 +615,11 @@ public partial class MainWindow : Window
             
             if (manifest?.Banners != null && manifest.Banners.Length > 0)
             {
-                // _bannerImages is appended to rather than replaced, so this relies on it being
-                // empty on entry.
+                // _bannerImages is cleared first, as a poll may already have filled it.
                 _banners = manifest.Banners.ToList();
                 
                 // 画像URLリストも更新（後方互換性のため）
+                _bannerImages.Clear();
                 foreach (var banner in _banners)
                 {
                     _bannerImages.Add(banner.ImageUrl);

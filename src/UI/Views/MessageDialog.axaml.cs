@@ -61,7 +61,7 @@ public partial class MessageDialog : Window
     {
         var dialog = Show(owner, message, title, DialogType.Info);
         // Close(Result) in the click handlers completes this await with that value.
-        return await dialog.ShowDialog<DialogResult>(owner!);
+        return await ShowDialogAsync(dialog, owner);
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public partial class MessageDialog : Window
     public static async Task<DialogResult> ShowSuccess(Window? owner, string message, string title = "成功")
     {
         var dialog = Show(owner, message, title, DialogType.Success);
-        return await dialog.ShowDialog<DialogResult>(owner!);
+        return await ShowDialogAsync(dialog, owner);
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public partial class MessageDialog : Window
     public static async Task<DialogResult> ShowWarning(Window? owner, string message, string title = "警告")
     {
         var dialog = Show(owner, message, title, DialogType.Warning);
-        return await dialog.ShowDialog<DialogResult>(owner!);
+        return await ShowDialogAsync(dialog, owner);
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ public partial class MessageDialog : Window
     public static async Task<DialogResult> ShowError(Window? owner, string message, string title = "エラー")
     {
         var dialog = Show(owner, message, title, DialogType.Error);
-        return await dialog.ShowDialog<DialogResult>(owner!);
+        return await ShowDialogAsync(dialog, owner);
     }
 
     /// <summary>
@@ -99,7 +99,25 @@ public partial class MessageDialog : Window
         // The only helper that shows the cancel button. The others can still return Cancel through
         // the ✕ button.
         var dialog = Show(owner, message, title, DialogType.Warning, showCancelButton: true);
-        return await dialog.ShowDialog<DialogResult>(owner!);
+        return await ShowDialogAsync(dialog, owner);
+    }
+
+    /// <summary>
+    /// Shows the dialog modally over its owner; without an owner it is shown on its own and
+    /// resolves when it closes.
+    /// </summary>
+    private static async Task<DialogResult> ShowDialogAsync(MessageDialog dialog, Window? owner)
+    {
+        if (owner != null)
+        {
+            return await dialog.ShowDialog<DialogResult>(owner);
+        }
+
+        var closed = new TaskCompletionSource();
+        dialog.Closed += (_, _) => closed.TrySetResult();
+        dialog.Show();
+        await closed.Task;
+        return dialog.Result;
     }
 
     private void ConfigureDialog(string message, string title, DialogType type, bool showCancelButton)
