@@ -30,12 +30,12 @@ public class TokenBucket
             {
                 // Converts time since the last refill to bytes; the clock restarts only after a
                 // whole byte accrues, so short gaps still add up.
-                long elapsedTicks = (long)(_stopwatch.Elapsed.TotalSeconds * _bytesPerSecond);
-                if (elapsedTicks > 0)
+                long accruedTokens = (long)(_stopwatch.Elapsed.TotalSeconds * _bytesPerSecond);
+                if (accruedTokens > 0)
                 {
                     // The bucket holds one second of tokens, or one whole request if that is larger,
                     // so a read bigger than the per-second rate can still be let through.
-                    _availableTokens = Math.Min(_availableTokens + elapsedTicks, Math.Max(_bytesPerSecond, bytes));
+                    _availableTokens = Math.Min(_availableTokens + accruedTokens, Math.Max(_bytesPerSecond, bytes));
                     _stopwatch.Restart();
                 }
 
