@@ -12,8 +12,7 @@ public static class BuildConfig
     {
         get
         {
-            var id =  "";
-            return id;
+            return "";
         }
     }
 
@@ -24,8 +23,7 @@ public static class BuildConfig
     {
         get
         {
-            var id =  "";
-            return id;
+            return "";
         }
     }
 
