@@ -90,15 +90,13 @@ public partial class MainWindow : Window
         // downloads, and is disposed in OnClosed.
         _httpClient = new HttpClient();
         
-        var env = _envConfig;
-        
         // Manifestサービスを初期化（環境に応じてプロバイダーを切り替え）
         IManifestProvider manifestProvider;
-        if (env.IsLocal)
+        if (_envConfig.IsLocal)
         {
             // A relative path is resolved against the project root below, not the working
             // directory.
-            var basePath = env.LocalManifestPath ?? "LocalData";
+            var basePath = _envConfig.LocalManifestPath ?? "LocalData";
             if (!Path.IsPathRooted(basePath))
             {
                 var executableDir = AppContext.BaseDirectory;
@@ -111,7 +109,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            manifestProvider = new HttpManifestProvider(_httpClient, env.ManifestBaseUrl);
+            manifestProvider = new HttpManifestProvider(_httpClient, _envConfig.ManifestBaseUrl);
         }
         
         _manifestService = new ManifestService(manifestProvider);
@@ -121,14 +119,14 @@ public partial class MainWindow : Window
         _gameLauncher.GameExited += OnGameExited;
         
         // UpdaterPortとUpdateServiceを初期化（環境に応じて実装を切り替え）
-        if (env.IsLocal)
+        if (_envConfig.IsLocal)
         {
             // ローカル環境: LocalUpdaterPortを使用
             var integrityChecker = new IntegrityChecker();
             var updateService = new UpdateService(integrityChecker);
             
             // Resolved the same way as the manifest path above.
-            var localAppPath = env.LocalApplicationPath ?? "LocalData/Application";
+            var localAppPath = _envConfig.LocalApplicationPath ?? "LocalData/Application";
             if (!Path.IsPathRooted(localAppPath))
             {
                 var executableDir = AppContext.BaseDirectory;
@@ -148,7 +146,7 @@ public partial class MainWindow : Window
             var downloadService = new DownloadService(_httpClient, bandwidthLimitKBps);
             
             // 開発環境かどうかを判定
-            var isDevelopment = env.Environment == PelvaVex.Settings.LauncherEnvironment.Development;
+            var isDevelopment = _envConfig.Environment == PelvaVex.Settings.LauncherEnvironment.Development;
             _updaterPort = new HttpUpdaterPort(integrityChecker, updateService, downloadService, null, isDevelopment);
         }
         
