@@ -41,8 +41,7 @@ public static class BuildConfig
                 return overrideUrl;
             }
 
-            // Yields the URL literal, or null only when that literal is empty.
-            return !string.IsNullOrEmpty("https://api.launcher.example/manifests") ? "https://api.launcher.example/manifests" : null;
+            return "https://api.launcher.example/manifests";
         }
     }
 
